@@ -41,10 +41,9 @@ namespace SeasonVM
                 {
                     string cs = s;
 
-                    // Only a backslash after the first character counts as a path; the working
-                    // directory then moves to that folder so the assembly and its relative files
-                    // resolve from there.
-                    if (s.IndexOf("\\") > 0)
+                    // Any backslash marks a path; the working directory then moves to that folder
+                    // so the assembly and its relative files resolve from there.
+                    if (s.IndexOf("\\") >= 0)
                     {
                         Environment.CurrentDirectory = Path.GetDirectoryName(s);
                         cs = Path.GetFileName(s);

@@ -63,11 +63,12 @@ namespace SeasonVM.Tests
         }
 
         [Fact]
-        public void LaunchFromAFolder_MovesTheWorkingDirectoryThere_ForARelativePath()
+        public void LaunchFromAFolder_MovesTheWorkingDirectoryThere_ForRelativeAndRootedPaths()
         {
             Compile("sub/Prog.exe", "class P { static void Main() { System.Console.Write(System.Environment.CurrentDirectory); } }");
             string sub = Path.Combine(dir, "sub");
             Assert.Equal(sub, Run("'sub\\Prog.exe'"));
+            Assert.Equal(sub, Run("'" + sub.Replace('/', '\\') + "\\Prog.exe'"));
         }
 
         [Fact]
