@@ -3,6 +3,8 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.CSharp;
 using Xunit;
 
@@ -76,6 +78,31 @@ namespace SeasonVM.Tests
         {
             Assert.Equal("", Run(""));
             Assert.False(File.Exists(Path.Combine(dir, "VMDotNet.log")));
+        }
+
+        [Fact]
+        public void Failure_IsWrittenToTheLogAndSentToTheLogServer()
+        {
+            Compile("Throw.exe", "class P { static void Main() { throw new System.Exception(\"boom\"); } }");
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string server = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            Process logServer = Mono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LogServer.exe"), server);
+            logServer.StandardOutput.ReadLine();
+            Run("Throw.exe " + server);
+            Run("Missing.exe " + server);
+            logServer.Kill();
+            string[] calls = logServer.StandardOutput.ReadToEnd().Split(new[] { "WriteSeasonLog type=Error state= authKey= message=" }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(2, calls.Length);
+            Assert.All(calls, m => { Assert.StartsWith("VM:程序出錯", m); Assert.InRange(m.TrimEnd('\n').Length, 1, 3 + 380); });
+
+            // With the stand-in gone, nothing listens on its port: the failed send is logged too.
+            Run("Missing.exe " + server);
+            string[] log = File.ReadAllText(Path.Combine(dir, "VMDotNet.log")).Split(new[] { "\r\n" }, StringSplitOptions.None);
+            Assert.Contains(log, e => e.Contains("] 程序出錯") && e.EndsWith("Throw.exe"));
+            Assert.Contains(log, e => e.Contains("] 程序出錯") && e.EndsWith("Missing.exe"));
+            Assert.Contains(log, e => e.Contains("] 網絡訪問失敗, Url:" + server + "webservice.asmx/WriteSeasonLog?"));
         }
     }
 }
