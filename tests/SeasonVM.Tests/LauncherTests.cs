@@ -89,10 +89,16 @@ namespace SeasonVM.Tests
             string server = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
             free.Stop();
             Process logServer = Mono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LogServer.exe"), server);
-            logServer.StandardOutput.ReadLine();
-            Run("Throw.exe " + server);
-            Run("Missing.exe " + server);
-            logServer.Kill();
+            try
+            {
+                logServer.StandardOutput.ReadLine();
+                Run("Throw.exe " + server);
+                Run("Missing.exe " + server);
+            }
+            finally
+            {
+                logServer.Kill();
+            }
             string[] calls = logServer.StandardOutput.ReadToEnd().Split(new[] { "WriteSeasonLog type=Error state= authKey= message=" }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(2, calls.Length);
             Assert.All(calls, m => { Assert.StartsWith("VM:程序出錯", m); Assert.InRange(m.TrimEnd('\n').Length, 1, 3 + 380); });
