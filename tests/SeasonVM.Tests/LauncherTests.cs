@@ -18,7 +18,6 @@ namespace SeasonVM.Tests
         public LauncherTests()
         {
             Directory.CreateDirectory(Path.Combine(dir, "System"));
-            Directory.CreateDirectory(Path.Combine(dir, "sub"));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SeasonVM.exe"), Path.Combine(dir, "SeasonVM.exe"));
         }
 
@@ -67,8 +66,8 @@ namespace SeasonVM.Tests
         [Fact]
         public void LaunchFromAFolder_MovesTheWorkingDirectoryThere_ForRelativeAndRootedPaths()
         {
+            string sub = Directory.CreateDirectory(Path.Combine(dir, "sub")).FullName;
             Compile("sub/Prog.exe", "class P { static void Main() { System.Console.Write(System.Environment.CurrentDirectory); } }");
-            string sub = Path.Combine(dir, "sub");
             Assert.Equal(sub, Run("'sub\\Prog.exe'"));
             Assert.Equal(sub, Run("'" + sub.Replace('/', '\\') + "\\Prog.exe'"));
         }
