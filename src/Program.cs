@@ -149,10 +149,10 @@ namespace SeasonVM
             if (!string.IsNullOrEmpty(web))
             {
                 // Messages over 420 characters are cut to 380; those of 421 to 420 characters pass
-                // whole. The text goes into the query string unencoded.
+                // whole. The text is URL-encoded so spaces, '&' and '#' reach the server intact.
                 string message2 = message.Length > 420 ? message.Substring(0, 380) : message;
 
-                string url = web + string.Format("webservice.asmx/WriteSeasonLog?type={0}&state={1}&authKey={2}&message=VM:{3}", "Error", "", "", message2);
+                string url = web + string.Format("webservice.asmx/WriteSeasonLog?type={0}&state={1}&authKey={2}&message=VM:{3}", "Error", "", "", System.Net.WebUtility.UrlEncode(message2));
 
                 try
                 {
@@ -231,8 +231,8 @@ namespace SeasonVM
 
             System.Net.HttpWebRequest m_HttpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(strURL);
             
-            // The response is never read or closed; only reaching the server matters.
-            m_HttpWebRequest.GetResponse();
+            // The response is not read, only closed so its connection is freed for the next call.
+            m_HttpWebRequest.GetResponse().Close();
 
         }
 

@@ -82,7 +82,7 @@ namespace SeasonVM.Tests
         [Fact]
         public void Failure_IsWrittenToTheLogAndSentToTheLogServer()
         {
-            Compile("Throw.exe", "class P { static void Main() { throw new System.Exception(\"boom\"); } }");
+            Compile("Throw.exe", "class P { static void Main() { throw new System.Exception(\"boom & more # a+b\"); } }");
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             string server = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
@@ -101,6 +101,7 @@ namespace SeasonVM.Tests
             string[] calls = logServer.StandardOutput.ReadToEnd().Split(new[] { "WriteSeasonLog type=Error state= authKey= message=" }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(2, calls.Length);
             Assert.All(calls, m => { Assert.StartsWith("VM:程序出錯", m); Assert.InRange(m.TrimEnd('\n').Length, 1, 3 + 380); });
+            Assert.Contains(calls, m => m.Contains("Exception: boom & more # a+b"));
 
             // With the stand-in gone, nothing listens on its port: the failed send is logged too.
             Run("Missing.exe " + server);
