@@ -229,10 +229,8 @@ namespace SeasonVM
         public static void GetWebService(string strURL)
         {
 
-            System.Net.HttpWebRequest m_HttpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(strURL);
-            
             // The response is not read, only closed so its connection is freed for the next call.
-            m_HttpWebRequest.GetResponse().Close();
+            System.Net.WebRequest.Create(strURL).GetResponse().Close();
 
         }
 
