@@ -177,7 +177,7 @@ namespace SeasonVM
             try
             {
 
-                OpenLink2(link);
+                OpenLinkInDefaultBrowser(link);
               
 
             }
@@ -186,7 +186,7 @@ namespace SeasonVM
                 Log("VM-IE-Process打開失敗" + e.ToString(), null);
 
                try{
-                    OpenLink1(link);
+                    OpenLinkInInternetExplorer(link);
                 }
                 catch (Exception e2)
                 {
@@ -197,7 +197,7 @@ namespace SeasonVM
             }
         }
         //IE window.external打開，起始是IE對象
-        public static void OpenLink1(string link)
+        public static void OpenLinkInInternetExplorer(string link)
         {
             System.Type type = System.Type.GetTypeFromProgID("InternetExplorer.Application");
 
@@ -211,7 +211,7 @@ namespace SeasonVM
 
 
         //默認瀏覽器打開，無法監控
-        public static void OpenLink2(string link)
+        public static void OpenLinkInDefaultBrowser(string link)
         {
             
         
